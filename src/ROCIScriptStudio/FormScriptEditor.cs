@@ -10,7 +10,6 @@ using System.IO;
 using ROCI.Kernel;
 using ROCI.Tasks;
 using ROCI.Pins.Commands;
-using ROCI.Async;
 using ROCIScripting;
 
 using ScriptStudioPlugins;
@@ -374,9 +373,13 @@ namespace ROCIScriptStudio {
 			if (openFileDialogTask.ShowDialog() != DialogResult.OK) {
 				return;
 			}
+			this.LoadTask(openFileDialogTask.FileName);
+		}
 
+		// Adds the commands of the modules of the given task file
+		private void LoadTask(string taskFileName) {
 			// Read the task so that we can find out what projects to load ...
-			TaskDescriptor taskMetadata = new TaskDescriptor(openFileDialogTask.FileName);
+			TaskDescriptor taskMetadata = new TaskDescriptor(taskFileName);
 
 			// Get the current directory to search for command modules ...
 			string currentSearchPath = AppDomain.CurrentDomain.BaseDirectory;
@@ -384,7 +387,7 @@ namespace ROCIScriptStudio {
 
 			
 			// Extract Command Pins from all projects known by the task ...
-			statusBar1.Text = "Loading " + openFileDialogTask.FileName;
+			statusBar1.Text = "Loading " + taskFileName;
 
 			if (scriptBuilderDomain != null) {
 				AppDomain.Unload(scriptBuilderDomain);
@@ -397,6 +400,7 @@ namespace ROCIScriptStudio {
 			copier.Dispose();
 				
 			AppDomainSetup setup = new AppDomainSetup();
+			setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
 			setup.PrivateBinPath = taskMetadata.SearchPath;
 
 			scriptBuilderDomain = AppDomain.CreateDomain("CommandExtractor", AppDomain.CurrentDomain.Evidence, setup);

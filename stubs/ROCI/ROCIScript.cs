@@ -1,0 +1,122 @@
+// Stand-in for ROCIScripting of the ROCI framework (the maker's, served by no registry): a ROCIScript is the modules
+// that a script commands and its commands in order, kept in a plain XML file (.rci):
+//   <ROCIScript>
+//     <Module Project="SampleProject" Assembly="RobotArm.dll" Instance="LeftArm" />
+//     <Command Instance="LeftArm" Pin="LeftArm.Move">
+//       <Parameter Name="Speed">10</Parameter>
+//     </Command>
+//   </ROCIScript>
+using System;
+using System.ComponentModel;
+using System.Reflection;
+using System.Xml;
+using ROCI.Pins.Commands;
+
+namespace ROCIScripting
+{
+	public class ROCIScript
+	{
+		public class ModuleInfo
+		{
+			public string ProjectName;
+			public string AssemblyName;
+			public string InstanceName;
+
+			public ModuleInfo(string projectName, string assemblyName, string instanceName)
+			{
+				ProjectName = projectName;
+				AssemblyName = assemblyName;
+				InstanceName = instanceName;
+			}
+		}
+
+		public class CommandInfo
+		{
+			public string InstanceName;
+			public Command Command;
+
+			public CommandInfo(string instanceName, Command command)
+			{
+				InstanceName = instanceName;
+				Command = command;
+			}
+		}
+
+		private ModuleInfo[] modules;
+		private CommandInfo[] commands;
+
+		public ROCIScript(ModuleInfo[] modules, CommandInfo[] commands)
+		{
+			this.modules = modules;
+			this.commands = commands;
+		}
+
+		// Writes the script: its modules, then its commands in order, each with the values of its parameters
+		public void Save(string fileName)
+		{
+			XmlWriterSettings settings = new XmlWriterSettings();
+			settings.Indent = true;
+			settings.IndentChars = "\t";
+			using (XmlWriter w = XmlWriter.Create(fileName, settings))
+			{
+				w.WriteStartElement("ROCIScript");
+				foreach (ModuleInfo m in modules)
+				{
+					w.WriteStartElement("Module");
+					w.WriteAttributeString("Project", m.ProjectName);
+					w.WriteAttributeString("Assembly", m.AssemblyName);
+					w.WriteAttributeString("Instance", m.InstanceName);
+					w.WriteEndElement();
+				}
+				foreach (CommandInfo c in commands)
+				{
+					w.WriteStartElement("Command");
+					w.WriteAttributeString("Instance", c.InstanceName);
+					w.WriteAttributeString("Pin", c.Command.PinName);
+					foreach (MemberInfo p in Parameters(c.Command.GetType()))
+					{
+						w.WriteStartElement("Parameter");
+						w.WriteAttributeString("Name", p.Name);
+						w.WriteString(TypeDescriptor.GetConverter(ParameterType(p)).ConvertToInvariantString(GetValue(p, c.Command)));
+						w.WriteEndElement();
+					}
+					w.WriteEndElement();
+				}
+				w.WriteEndElement();
+			}
+		}
+
+		// The fields and properties of a command type that are marked as parameters
+		private static MemberInfo[] Parameters(Type commandType)
+		{
+			return commandType.FindMembers(MemberTypes.Field | MemberTypes.Property, BindingFlags.Public | BindingFlags.Instance, delegate(MemberInfo m, object o) { return m.IsDefined(typeof(CommandParameterAttribute), true); }, null);
+		}
+
+		private static Type ParameterType(MemberInfo p)
+		{
+			return (p is FieldInfo) ? ((FieldInfo)p).FieldType : ((PropertyInfo)p).PropertyType;
+		}
+
+		private static object GetValue(MemberInfo p, Command c)
+		{
+			return (p is FieldInfo) ? ((FieldInfo)p).GetValue(c) : ((PropertyInfo)p).GetValue(c, null);
+		}
+	}
+
+	// A place in the script that commands can jump to by its name
+	public class ScriptLabel : Command
+	{
+		[CommandParameter]
+		public string Label = string.Empty;
+	}
+
+	// Sends the script on at the Label that it names
+	public class GoCode : Command
+	{
+		[CommandParameter]
+		public string Label = string.Empty;
+
+		[CommandParameter]
+		public bool Peek;
+	}
+}
