@@ -872,7 +872,7 @@ namespace ROCIScriptStudio {
 				labelName = this.scriptBuilder.GetParameterValue(commandIndex, "Label");
 				foreach (TreeNode s in this.treeViewScript.Nodes) {
 					foreach (TreeNode p in s.Nodes) {
-						if (p.Text.StartsWith("OnFailureJumpToLabel = " + labelName)) {
+						if (p.Text == "OnFailureJumpToLabel = " + labelName) {
 							p.Text = "OnFailureJumpToLabel = ";
 						}
 					}
@@ -923,7 +923,7 @@ namespace ROCIScriptStudio {
 
 		private void listInput_KeyUp(object sender, System.Windows.Forms.KeyEventArgs e) {
 			if (e.KeyCode == Keys.Escape) {
-				this.DisableFloatingInputs();
+				listInput.Visible = false;
 			} else if (e.KeyCode == Keys.Return) {
 				if (listInput.SelectedItem != null && listInput.SelectedItem.ToString() != "") {
 					this.SetSelectedParameterValue(listInput.SelectedItem.ToString());
@@ -961,7 +961,9 @@ namespace ROCIScriptStudio {
 
 			if (this.scriptBuilder.SetParameterValue(cpIndex, paramName, val)) {
 				tNode.Text = String.Format("{0} = {1}", paramName, val);
-				this.UpdateTreeLabel(cpIndex, val);
+				if (paramName == "Label") {
+					this.UpdateTreeLabel(cpIndex, val);
+				}
 
 				if (paramName == "Peek" && info.CommandName == "GoCode") {
 					TreeNode parentNode = tNode.Parent;
@@ -1126,7 +1128,7 @@ namespace ROCIScriptStudio {
 				int cpIndex = treeViewScript.Nodes.IndexOf(this.treeViewScript.SelectedNode);
 
 				movingCommand = this.scriptBuilder.GetCommandInfo(cpIndex);
-				this.scriptBuilder.RemoveCommandAt(cpIndex);
+				this.scriptBuilder.TakeCommandAt(cpIndex);
 
 				TreeNode dragNode = this.treeViewScript.SelectedNode;
 				this.treeViewScript.Nodes.Remove(treeViewScript.SelectedNode);

@@ -11,6 +11,7 @@ namespace ROCIScriptStudio
 
 		private int lastTop;
 		private int lastLeft;
+		private bool dragging;		// While an item is dragged, the mouse belongs to the drag
 
 		// Selecting the item that is already selected changes nothing, so it raises no BeforeSelect (as on Windows,
 		// where Mono would raise it again when the mouse button comes up, and so hide the floating editor)
@@ -18,6 +19,24 @@ namespace ROCIScriptStudio
 		{
 			if (e.Node != SelectedNode)
 				base.OnBeforeSelect(e);
+		}
+
+		// Mono's tree follows the mouse after a press, to select the item pressed on when the button comes up. A drag
+		// takes that release, and ours take the pressed item out of the tree, so while an item is dragged we leave the
+		// tree's own following out, and afterwards the dragged item, where it was dropped, is the selected one.
+		protected override void OnItemDrag(ItemDragEventArgs e)
+		{
+			dragging = true;
+			base.OnItemDrag(e);
+			dragging = false;
+			TreeNode item = (TreeNode)e.Item;
+			SelectedNode = (item.TreeView == this) ? item : TopNode;
+		}
+
+		protected override void OnMouseMove(MouseEventArgs e)
+		{
+			if (!dragging)
+				base.OnMouseMove(e);
 		}
 
 		// Whatever the message was (a scroll bar, the mouse wheel, a key), we look at where the first item is now

@@ -21,12 +21,14 @@ namespace ROCIScriptStudio
 		private List<Command> scriptCommands;							// These are the command instances that is the script
 		private List<CommandInfo> scriptInfos;							// These are the CommandInfo instances that tell us which module commands (using their instance names and module names) make up the command in the script
 		private Dictionary<string,ModuleAssemblyInfo> scriptModules;	// Here we keep detailed info for all the Modules and their commands known to this script
+		private Dictionary<CommandInfo, Command> heldCommands;			// Commands that are out of the script with their values (while they are moved), until their CommandInfo is inserted again
 		
 		public ScriptBuilder(TaskDescriptor td)
 		{
 			scriptCommands = new List<Command>();
 			scriptInfos = new List<CommandInfo>();
 			scriptModules = new Dictionary<string, ModuleAssemblyInfo>();
+			heldCommands = new Dictionary<CommandInfo, Command>();
 			commandNames = new string[0];
 			availableCommands = new Dictionary<string, Type>();
 			
@@ -172,9 +174,15 @@ namespace ROCIScriptStudio
 			if (!availableCommands.ContainsKey(cmd.CommandName))
 				throw new Exception("Attempt to append unknown command "+cmd.CommandName+"!");
 			
-			// Instantiate a Command object with the appropriate type
-			Command newScriptCommand = (Command)Activator.CreateInstance(availableCommands[cmd.CommandName]);
-			newScriptCommand.PinName = cmd.CommandName;
+			// Instantiate a Command object with the appropriate type, unless we hold this very command already
+			Command newScriptCommand;
+			if (heldCommands.TryGetValue(cmd, out newScriptCommand))
+				heldCommands.Remove(cmd);
+			else
+			{
+				newScriptCommand = (Command)Activator.CreateInstance(availableCommands[cmd.CommandName]);
+				newScriptCommand.PinName = cmd.CommandName;
+			}
 			
 			
 			// If requested position is invalid, we just add the CommandInfo to the end of our list
@@ -219,6 +227,16 @@ namespace ROCIScriptStudio
 				}
 			}
 			
+			CommandInfo info = scriptInfos[index];
+			TakeCommandAt(index);
+			heldCommands.Remove(info);
+		}
+
+		// Takes a command out of the script, but holds on to it with its values, so that inserting its CommandInfo again
+		// puts the very same command back. This is how a command is moved, so the jumps to a Label stay as they are.
+		public void TakeCommandAt(int index)
+		{
+			heldCommands[GetCommandInfo(index)] = scriptCommands[index];
 			scriptInfos.RemoveAt(index);
 			scriptCommands.RemoveAt(index);
 			
