@@ -1007,6 +1007,19 @@ namespace ROCIScriptStudio {
 		}
 
 		private void menuItemOpenScript_Click(object sender, System.EventArgs e) {
+			if (this.openScriptFileDialog.ShowDialog() != DialogResult.OK) {
+				return;
+			}
+			this.OpenScript(this.openScriptFileDialog.FileName);
+		}
+
+		// Replaces the script in the editor with the one in the given file
+		private void OpenScript(string scriptFileName) {
+			this.treeViewScript.Nodes.Clear();
+			foreach (CommandInfo c in this.scriptBuilder.OpenScript(scriptFileName)) {
+				this.AddCommand(c.ModuleProjectName, c.ModuleAssemblyName, c.ModuleInstanceName, c.CommandName, c);
+			}
+			this.Text = "ROCIScript Studio - " + Path.GetFileName(scriptFileName);
 		}
 
 		#endregion

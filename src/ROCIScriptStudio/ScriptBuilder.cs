@@ -523,5 +523,29 @@ namespace ROCIScriptStudio
 			ROCIScripting.ROCIScript ourScript = new ROCIScripting.ROCIScript(modInfos.ToArray(), cmdInfos.ToArray());
 			ourScript.Save(scriptFileName);
 		}
+		
+		// Reads the supplied script file in place of the current Script. The commands that this script knows are held,
+		// values and all, and we hand back their CommandInfos in order, so that the caller can insert them (with
+		// InsertCommandInScript) as it inserts any other command.
+		public CommandInfo[] OpenScript(string scriptFileName)
+		{
+			ROCIScripting.ROCIScript theirScript = ROCIScripting.ROCIScript.Load(scriptFileName, availableCommands);
+			scriptCommands.Clear();
+			scriptInfos.Clear();
+			
+			List<CommandInfo> infos = new List<CommandInfo>();
+			foreach (ROCIScripting.ROCIScript.CommandInfo c in theirScript.Commands)
+			{
+				// Commands of the flow of the script are tied to no Module of ours
+				ModuleAssemblyInfo m = new ModuleAssemblyInfo("ROCIScript", "ROCIScript");
+				if (scriptModules.ContainsKey(c.InstanceName))
+					m = scriptModules[c.InstanceName];
+				
+				CommandInfo info = new CommandInfo(m.ProjectName, m.AssemblyName, c.InstanceName, c.Command.PinName);
+				heldCommands[info] = c.Command;
+				infos.Add(info);
+			}
+			return infos.ToArray();
+		}
 	}
 }

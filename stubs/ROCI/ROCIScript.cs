@@ -7,6 +7,7 @@
 //     </Command>
 //   </ROCIScript>
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Reflection;
 using System.Xml;
@@ -49,6 +50,48 @@ namespace ROCIScripting
 		{
 			this.modules = modules;
 			this.commands = commands;
+		}
+
+		public CommandInfo[] Commands
+		{
+			get { return commands; }
+		}
+
+		// Reads a script written by Save. Each command is made with the type that commandTypes gives for its pin, and
+		// its parameters get the file's values; a command whose pin is not in commandTypes is left out.
+		public static ROCIScript Load(string fileName, IDictionary<string, Type> commandTypes)
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.Load(fileName);
+			List<ModuleInfo> modules = new List<ModuleInfo>();
+			foreach (XmlElement m in doc.DocumentElement.GetElementsByTagName("Module"))
+				modules.Add(new ModuleInfo(m.GetAttribute("Project"), m.GetAttribute("Assembly"), m.GetAttribute("Instance")));
+
+			List<CommandInfo> commands = new List<CommandInfo>();
+			foreach (XmlElement c in doc.DocumentElement.GetElementsByTagName("Command"))
+			{
+				string pin = c.GetAttribute("Pin");
+				if (!commandTypes.ContainsKey(pin))
+					continue;
+
+				Command command = (Command)Activator.CreateInstance(commandTypes[pin]);
+				command.PinName = pin;
+				foreach (XmlElement v in c.GetElementsByTagName("Parameter"))
+				{
+					foreach (MemberInfo p in Parameters(command.GetType()))
+					{
+						if (p.Name != v.GetAttribute("Name"))
+							continue;
+						object value = TypeDescriptor.GetConverter(ParameterType(p)).ConvertFromInvariantString(v.InnerText);
+						if (p is FieldInfo)
+							((FieldInfo)p).SetValue(command, value);
+						else
+							((PropertyInfo)p).SetValue(command, value, null);
+					}
+				}
+				commands.Add(new CommandInfo(c.GetAttribute("Instance"), command));
+			}
+			return new ROCIScript(modules.ToArray(), commands.ToArray());
 		}
 
 		// Writes the script: its modules, then its commands in order, each with the values of its parameters

@@ -181,6 +181,18 @@ namespace ROCIScriptStudio.Tests
 			return Builder.GetParameterValue(index, parameter);
 		}
 
+		// The texts of the script's commands, each followed by those of its parameters
+		private List<string> ScriptTexts()
+		{
+			List<string> texts = new List<string>();
+			foreach (TreeNode c in Script.Nodes)
+			{
+				texts.Add(c.Text);
+				texts.AddRange(Texts(c.Nodes));
+			}
+			return texts;
+		}
+
 		private string[] Texts(TreeNodeCollection nodes)
 		{
 			string[] texts = new string[nodes.Count];
@@ -363,6 +375,30 @@ namespace ROCIScriptStudio.Tests
 	</Command>
 </ROCIScript>".Replace("\r\n", "\n"), File.ReadAllText(file).Replace("\r\n", "\n"));
 			File.Delete(file);
+		}
+
+		[Fact]
+		public void OpeningASavedScriptGivesTheSameScriptBack()
+		{
+			BuildScript();
+			Set(Script.Nodes[0].Nodes[1], "25");
+			Set(Script.Nodes[2].Nodes[2], "Start");
+			Set(Script.Nodes[3].Nodes[0], "Start");
+			Set(Script.Nodes[3].Nodes[1], "True");
+			string file = Path.GetTempFileName();
+			string again = Path.GetTempFileName();
+			Builder.SaveScriptAs(file);
+			List<string> texts = ScriptTexts();
+
+			Drop("LeftArm", "Grip", 0);
+			Call("OpenScript", file);
+			Assert.Equal(texts, ScriptTexts());
+			Assert.Equal(Color.Salmon, Script.Nodes[3].ForeColor);
+			Assert.Equal("ROCIScript Studio - " + Path.GetFileName(file), form.Text);
+			Builder.SaveScriptAs(again);
+			Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(again));
+			File.Delete(file);
+			File.Delete(again);
 		}
 
 		[Fact]
