@@ -136,6 +136,7 @@ namespace ROCIScriptStudio {
 			controlFlowNode.Nodes.Add(new TreeNode("GoCode"));
 
 			treeViewAvailableCommands.Nodes.Add(controlFlowNode);
+			this.BuildAvailablePluginsList();
 		}
 
 
@@ -1028,8 +1029,8 @@ namespace ROCIScriptStudio {
 		private void BuildAvailablePluginsList() {
 			this.menuItemPlugins.MenuItems.Clear();
 			ArrayList dllList = new ArrayList();
-			foreach (string dir in Directory.GetDirectories("Utilities")) {
-				string pluginDir = "Utilities" + Path.DirectorySeparatorChar + dir + "ScriptStudioPlugins"; 
+			foreach (string dir in Directory.GetDirectories("Utilities", "ScriptStudioPlugins")) {
+				string pluginDir = dir;
 				if (Directory.Exists(pluginDir)) {
 						dllList.AddRange(Directory.GetFiles(pluginDir, "*.dll"));
 				}
@@ -1046,8 +1047,7 @@ namespace ROCIScriptStudio {
 			string pluginName = ((MenuItem) sender).Text;
 			string fullPath = string.Format("Utilities{0}ScriptStudioPlugins{1}{2}.dll", Path.DirectorySeparatorChar, Path.DirectorySeparatorChar, pluginName); 
 
-			string fixDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
-			fixDir = fixDir.Remove(0, 6);
+			string fixDir = Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath);
 			Directory.SetCurrentDirectory(fixDir);
 
 
@@ -1066,7 +1066,24 @@ namespace ROCIScriptStudio {
 			}
 		}
 
+		// A plug-in hands us a command for the end of the script. Its Module comes from its PinName, as when it is
+		// dragged in, and its values go in before it is drawn: we put it in the script, set them, and take it out
+		// again for AddCommand to put back and draw.
 		private void AddPluginCommand(Command c) {
+			string instanceName = "ROCIScript";
+			ModuleAssemblyInfo a = new ModuleAssemblyInfo("ROCIScript", "ROCIScript");
+			if (c.PinName.IndexOf('.') != -1) {
+				instanceName = c.PinName.Split('.')[0];
+				a = this.scriptBuilder.GetModuleInfo(instanceName);
+			}
+
+			CommandInfo command = new CommandInfo(a.ProjectName, a.AssemblyName, instanceName, c.PinName);
+			this.scriptBuilder.InsertCommandInScript(command);
+			foreach (string parameterName in this.GetCommandParameters(c.GetType())) {
+				this.scriptBuilder.SetParameterValue(command.Index, parameterName, this.GetParameterValue(c, parameterName));
+			}
+			this.scriptBuilder.TakeCommandAt(command.Index);
+			this.AddCommand(a.ProjectName, a.AssemblyName, instanceName, c.PinName, command);
 		}
 
 		private delegate void RemoveScriptNodeDel(int index);
@@ -1153,7 +1170,7 @@ namespace ROCIScriptStudio {
 
 		#region Form Closing
 		private void FormScriptEditor_Closing(object sender, System.ComponentModel.CancelEventArgs e) {
-			for (int i = 0; i < activePlugins.Count; i++) {
+			for (int i = activePlugins.Count - 1; i >= 0; i--) {
 				IScriptStudioPlugin plugin = (IScriptStudioPlugin) activePlugins[i];
 				try {
 					plugin.Shutdown();

@@ -402,6 +402,24 @@ namespace ROCIScriptStudio.Tests
 		}
 
 		[Fact]
+		public void APlugInsCommandJoinsTheEndOfTheScriptAndClosingShutsItDown()
+		{
+			BuildScript();
+			MenuItem plugins = Get<MenuItem>("menuItemPlugins");
+			Assert.Equal(1, plugins.MenuItems.Count);
+			Assert.Equal("SamplePlugin", plugins.MenuItems[0].Text);
+			plugins.MenuItems[0].PerformClick();
+			plugins.MenuItems[0].PerformClick();
+			Assert.Equal(6, Script.Nodes.Count);
+			Assert.Equal(new[] { "GoCode Start", "Label = Start", "Peek = True", "OnFailureJumpToLabel = " }, ScriptTexts().GetRange(18, 4).ToArray());
+			Assert.Equal(new[] { "Start", "True" }, new[] { Value(5, "Label"), Value(5, "Peek") });
+			Assert.Equal(Color.Salmon, Script.Nodes[5].ForeColor);
+			Assert.Equal(2, Get<System.Collections.ArrayList>("activePlugins").Count);
+			form.Close();
+			Assert.Equal(0, Get<System.Collections.ArrayList>("activePlugins").Count);
+		}
+
+		[Fact]
 		public void ExitClosesTheWindow()
 		{
 			Call("menuItemExit_Click", null, EventArgs.Empty);
