@@ -21,7 +21,7 @@ namespace ROCIScriptStudio
 		private List<Command> scriptCommands;							// These are the command instances that is the script
 		private List<CommandInfo> scriptInfos;							// These are the CommandInfo instances that tell us which module commands (using their instance names and module names) make up the command in the script
 		private Dictionary<string,ModuleAssemblyInfo> scriptModules;	// Here we keep detailed info for all the Modules and their commands known to this script
-		private Dictionary<CommandInfo, Command> heldCommands;			// Commands that are out of the script with their values (while they are moved), until their CommandInfo is inserted again
+		private Dictionary<CommandInfo, Command> heldCommands;			// Commands out of the script with their values (moved, read from a file, or from a plug-in) until their CommandInfo is inserted again
 		
 		public ScriptBuilder(TaskDescriptor td)
 		{

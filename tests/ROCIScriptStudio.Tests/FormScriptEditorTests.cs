@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
-using ROCIScriptStudio;
 using Xunit;
 
 namespace ROCIScriptStudio.Tests
