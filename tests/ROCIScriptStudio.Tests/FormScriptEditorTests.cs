@@ -137,7 +137,7 @@ namespace ROCIScriptStudio.Tests
 		}
 
 		// Closes each message box of the domain it is called in as soon as it shows, counting them in the domain's data
-		public static void CloseMessageBoxes()
+		private static void CloseMessageBoxes()
 		{
 			Timer t = new Timer();
 			t.Interval = 50;
@@ -405,8 +405,7 @@ namespace ROCIScriptStudio.Tests
 		{
 			BuildScript();
 			MenuItem plugins = Get<MenuItem>("menuItemPlugins");
-			Assert.Equal(1, plugins.MenuItems.Count);
-			Assert.Equal("SamplePlugin", plugins.MenuItems[0].Text);
+			Assert.Equal("SamplePlugin", ((MenuItem)Assert.Single(plugins.MenuItems)).Text);
 			plugins.MenuItems[0].PerformClick();
 			plugins.MenuItems[0].PerformClick();
 			Assert.Equal(6, Script.Nodes.Count);
@@ -415,7 +414,7 @@ namespace ROCIScriptStudio.Tests
 			Assert.Equal(Color.Salmon, Script.Nodes[5].ForeColor);
 			Assert.Equal(2, Get<System.Collections.ArrayList>("activePlugins").Count);
 			form.Close();
-			Assert.Equal(0, Get<System.Collections.ArrayList>("activePlugins").Count);
+			Assert.Empty(Get<System.Collections.ArrayList>("activePlugins"));
 		}
 
 		[Fact]
