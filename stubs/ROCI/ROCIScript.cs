@@ -76,17 +76,13 @@ namespace ROCIScripting
 
 				Command command = (Command)Activator.CreateInstance(commandTypes[pin]);
 				command.PinName = pin;
+				MemberInfo[] parameters = Parameters(command.GetType());
 				foreach (XmlElement v in c.GetElementsByTagName("Parameter"))
 				{
-					foreach (MemberInfo p in Parameters(command.GetType()))
+					foreach (MemberInfo p in parameters)
 					{
-						if (p.Name != v.GetAttribute("Name"))
-							continue;
-						object value = TypeDescriptor.GetConverter(ParameterType(p)).ConvertFromInvariantString(v.InnerText);
-						if (p is FieldInfo)
-							((FieldInfo)p).SetValue(command, value);
-						else
-							((PropertyInfo)p).SetValue(command, value, null);
+						if (p.Name == v.GetAttribute("Name"))
+							SetValue(p, command, TypeDescriptor.GetConverter(ParameterType(p)).ConvertFromInvariantString(v.InnerText));
 					}
 				}
 				commands.Add(new CommandInfo(c.GetAttribute("Instance"), command));
@@ -143,6 +139,14 @@ namespace ROCIScripting
 		private static object GetValue(MemberInfo p, Command c)
 		{
 			return (p is FieldInfo) ? ((FieldInfo)p).GetValue(c) : ((PropertyInfo)p).GetValue(c, null);
+		}
+
+		private static void SetValue(MemberInfo p, Command c, object value)
+		{
+			if (p is FieldInfo)
+				((FieldInfo)p).SetValue(c, value);
+			else
+				((PropertyInfo)p).SetValue(c, value, null);
 		}
 	}
 
