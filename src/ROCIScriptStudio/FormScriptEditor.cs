@@ -206,12 +206,14 @@ namespace ROCIScriptStudio {
 			// 
 			// menuItemOpenScript
 			// 
+			this.menuItemOpenScript.Enabled = false;
 			this.menuItemOpenScript.Index = 0;
 			this.menuItemOpenScript.Text = "&Open Script";
 			this.menuItemOpenScript.Click += new System.EventHandler(this.menuItemOpenScript_Click);
 			// 
 			// menuItemSaveAsScript
 			// 
+			this.menuItemSaveAsScript.Enabled = false;
 			this.menuItemSaveAsScript.Index = 1;
 			this.menuItemSaveAsScript.Text = "Save &As";
 			this.menuItemSaveAsScript.Click += new System.EventHandler(this.menuItemSaveAsScript_Click);
@@ -247,6 +249,7 @@ namespace ROCIScriptStudio {
 			// 
 			// menuItemPlugins
 			// 
+			this.menuItemPlugins.Enabled = false;
 			this.menuItemPlugins.Index = 0;
 			this.menuItemPlugins.Text = "&Plug-Ins";
 			// 
@@ -391,7 +394,16 @@ namespace ROCIScriptStudio {
 			statusBar1.Text = "Loading " + taskFileName;
 
 			if (scriptBuilderDomain != null) {
+				this.DisableFloatingInputs();
 				AppDomain.Unload(scriptBuilderDomain);
+
+				// The new ScriptBuilder starts an empty script of the new task's modules, so the old ones go
+				this.treeViewScript.Nodes.Clear();
+				for (int i = this.treeViewAvailableCommands.Nodes.Count - 1; i >= 0; i--) {
+					if (this.treeViewAvailableCommands.Nodes[i].Tag != null) {
+						this.treeViewAvailableCommands.Nodes.RemoveAt(i);
+					}
+				}
 			}
 
 			ShadowCopier copier = new ShadowCopier(KernelConfiguration.ProjectPaths, false);
@@ -431,6 +443,9 @@ namespace ROCIScriptStudio {
 			}
 
 			treeViewAvailableCommands.Enabled = true;
+			this.menuItemOpenScript.Enabled = true;
+			this.menuItemSaveAsScript.Enabled = true;
+			this.menuItemPlugins.Enabled = true;
 			statusBar1.Text = "Added Task Commands";
 		}
 		#endregion
@@ -645,8 +660,10 @@ namespace ROCIScriptStudio {
 
 		#region Get parameter value helpers
 
-		// Selects the clicked node and shows an editor for it if it is a parameter
+		// Closes the editor while its parameter is still the selected node, selects the clicked node and shows an
+		// editor for it if it is a parameter
 		private void treeViewScript_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e) {
+			this.DisableFloatingInputs();
 			treeViewScript.SelectedNode = treeViewScript.GetNodeAt(e.X, e.Y);
 			if (treeViewScript.SelectedNode == null) {
 				this.DisableFloatingInputs();
@@ -692,7 +709,7 @@ namespace ROCIScriptStudio {
 					listInput.Items.Add(label);
 				}
 				if (listInput.Items.Count > 0) {
-					listInput.SelectedIndex = 0;
+					listInput.SelectedIndex = listInput.Items.IndexOf(currentValue);
 				}
 				useList = true;
 			} else if (typeName == typeof(bool).Name) {
@@ -820,14 +837,14 @@ namespace ROCIScriptStudio {
 			FieldInfo[] fiList = c.GetType().GetFields();
 			foreach (FieldInfo fi in fiList) {
 				if (fi.Name == parameterName) {
-					return fi.GetValue(c).ToString();
+					return Convert.ToString(fi.GetValue(c));
 				}
 			}
 
 			PropertyInfo[] piList = c.GetType().GetProperties();
 			foreach(PropertyInfo pi in piList) {
 				if (pi.Name == parameterName) {
-					return pi.GetValue(c, null).ToString();
+					return Convert.ToString(pi.GetValue(c, null));
 				}
 			}
 
@@ -1016,6 +1033,7 @@ namespace ROCIScriptStudio {
 
 		// Replaces the script in the editor with the one in the given file
 		private void OpenScript(string scriptFileName) {
+			this.DisableFloatingInputs();
 			this.treeViewScript.Nodes.Clear();
 			foreach (CommandInfo c in this.scriptBuilder.OpenScript(scriptFileName)) {
 				this.AddCommand(c.ModuleProjectName, c.ModuleAssemblyName, c.ModuleInstanceName, c.CommandName, c);
@@ -1164,6 +1182,13 @@ namespace ROCIScriptStudio {
 				this.treeViewScript.Nodes.Remove(treeViewScript.SelectedNode);
 
 				this.treeViewScript.DoDragDrop(dragNode, DragDropEffects.Copy);
+
+				// Dropped anywhere but on the script (or let go of with Esc), the command goes back where it was
+				if (movingCommand != null) {
+					this.treeViewScript.Nodes.Insert(cpIndex, dragNode);
+					this.scriptBuilder.InsertCommandInScript(cpIndex, movingCommand);
+					movingCommand = null;
+				}
 			}
 		}
 		#endregion

@@ -23,7 +23,7 @@ namespace ROCIScriptStudio
 
 		// Mono's tree follows the mouse after a press, to select the item pressed on when the button comes up. A drag
 		// takes that release, and ours take the pressed item out of the tree, so while an item is dragged we leave the
-		// tree's own following out, and afterwards the dragged item, where it was dropped, is the selected one.
+		// tree's own following out, and afterwards the dragged item, wherever it is now, is the selected one.
 		protected override void OnItemDrag(ItemDragEventArgs e)
 		{
 			dragging = true;

@@ -411,13 +411,13 @@ namespace ROCIScriptStudio
 			foreach (FieldInfo f in fields)
 			{
 				if (f.Name == parameterName)
-					return f.GetValue(c).ToString();
+					return Convert.ToString(f.GetValue(c));
 			}
 			PropertyInfo[] properties = c.GetType().GetProperties();
 			foreach (PropertyInfo p in properties)
 			{
 				if (p.Name == parameterName)
-					return p.GetValue(c, null).ToString();
+					return Convert.ToString(p.GetValue(c, null));
 			}
 			throw new Exception("Couldn't evaluate the specified parameter ("+parameterName+")!");
 		}

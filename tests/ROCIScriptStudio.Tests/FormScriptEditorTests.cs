@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using ROCIScripting;
 using Xunit;
 
 namespace ROCIScriptStudio.Tests
@@ -105,19 +106,29 @@ namespace ROCIScriptStudio.Tests
 			Application.DoEvents();
 		}
 
-		// Drags the script command at from with the mouse onto the command at to (as the script stands without it).
-		// Esc ends the drag as soon as it starts, and the drop follows.
-		private void Move(int from, int to)
+		// Drags the script command at from with the mouse onto the command at to (as the script stands without it), or
+		// lets go of it nowhere (null). The drop comes while the drag is on, and Esc ends the drag.
+		private void Move(int from, int? to)
 		{
 			TreeNode node = Script.Nodes[from];
 			node.EnsureVisible();
 			Application.DoEvents();
+			Timer t = new Timer();
+			t.Interval = 10;
+			t.Tick += delegate
+			{
+				if (node.TreeView != null)
+					return;
+				t.Stop();
+				if (to != null)
+					DropOn(to.Value, node);
+				Post(Script, 0x100, (int)Keys.Escape, 0, 0);
+			};
+			t.Start();
 			Post(Script, 0x201, 1, node.Bounds.X + 2, node.Bounds.Y + 2);
 			Post(Script, 0x200, 1, node.Bounds.X + 12, node.Bounds.Y + 2);
-			Post(Script, 0x100, (int)Keys.Escape, 0, 0);
 			Application.DoEvents();
-			Assert.Null(node.TreeView);
-			DropOn(to, node);
+			Assert.False(t.Enabled);
 		}
 
 		// Clicks a parameter, gives its editor the value and presses Enter (or the given key)
@@ -208,17 +219,24 @@ namespace ROCIScriptStudio.Tests
 			Assert.False(available.Enabled);
 			Assert.Equal(new[] { "Label", "GoCode" }, Texts(available.Nodes[0].Nodes));
 			Assert.Equal("No Task Loaded", Get<StatusBar>("statusBar1").Text);
+			Assert.Equal(new[] { false, false, false }, new[] { Get<MenuItem>("menuItemOpenScript").Enabled, Get<MenuItem>("menuItemSaveAsScript").Enabled, Get<MenuItem>("menuItemPlugins").Enabled });
 		}
 
 		[Fact]
 		public void AddingTaskCommandsListsEachModuleInstance()
 		{
 			LoadSampleTask();
+			Drop("LeftArm", "Move", -1);
+			Click(Script.Nodes[0].Nodes[0]);
+			LoadSampleTask();
+			Assert.Empty(Script.Nodes);
+			Assert.False(Get<TextBox>("textInput").Visible);
 			TreeView available = Get<TreeView>("treeViewAvailableCommands");
 			Assert.True(available.Enabled);
 			Assert.Equal(new[] { "Flow Control", "LeftArm", "RightArm" }, Texts(available.Nodes));
 			Assert.Equal(new[] { "Move", "Grip" }, Texts(available.Nodes[2].Nodes));
 			Assert.Equal("Added Task Commands", Get<StatusBar>("statusBar1").Text);
+			Assert.Equal(new[] { true, true, true }, new[] { Get<MenuItem>("menuItemOpenScript").Enabled, Get<MenuItem>("menuItemSaveAsScript").Enabled, Get<MenuItem>("menuItemPlugins").Enabled });
 			Assert.True(File.Exists("Modules/SampleProject/RobotArm/RobotArm.dll"));
 		}
 
@@ -285,13 +303,23 @@ namespace ROCIScriptStudio.Tests
 		}
 
 		[Fact]
-		public void EditingRefusesAValueThatDoesNotParseAndALabelNameInUseAndEscCancels()
+		public void EditingRefusesAValueThatDoesNotParseAndALabelNameInUseAndEscOrAClickAwayChangesNothing()
 		{
 			BuildScript();
 			Set(Script.Nodes[0].Nodes[0], "Away", Keys.Escape);
 			Set(Script.Nodes[2].Nodes[0], "False", Keys.Escape);
 			Assert.Equal(new[] { "Target = ", "Close = True" }, new[] { Script.Nodes[0].Nodes[0].Text, Script.Nodes[2].Nodes[0].Text });
 			Assert.Equal(new[] { "", "True" }, new[] { Value(0, "Target"), Value(2, "Close") });
+
+			// A click on another command, or on no command, closes a list with the value it had
+			Click(Script.Nodes[0].Nodes[2]);
+			Click(Script.Nodes[0]);
+			Click(Script.Nodes[2].Nodes[0]);
+			Post(Script, 0x201, 1, 5, Script.ClientSize.Height - 5);
+			Post(Script, 0x202, 0, 5, Script.ClientSize.Height - 5);
+			Application.DoEvents();
+			Assert.False(Get<ComboBox>("listInput").Visible);
+			Assert.Equal(new[] { "", "True" }, new[] { Value(0, "OnFailureJumpToLabel"), Value(2, "Close") });
 
 			CloseMessageBoxes();
 			Get<AppDomain>("scriptBuilderDomain").DoCallBack(CloseMessageBoxes);
@@ -320,6 +348,7 @@ namespace ROCIScriptStudio.Tests
 			Set(Script.Nodes[0].Nodes[2], "Start");
 			Move(3, 0);
 			Move(2, -1);
+			Move(1, null);
 			Assert.Equal(new[] { "GoCode", "LeftArm.Move", "RightArm.Grip", "Label: Start" }, Texts(Script.Nodes));
 			Assert.Equal(new[] { "GoCode", "LeftArm.Move", "RightArm.Grip", "Label" }, new[] { Builder.GetCommandInfo(0).CommandName, Builder.GetCommandInfo(1).CommandName, Builder.GetCommandInfo(2).CommandName, Builder.GetCommandInfo(3).CommandName });
 			Assert.Equal(new[] { "Home", "Start", "Start" }, new[] { Value(1, "Target"), Value(1, "OnFailureJumpToLabel"), Value(3, "Label") });
@@ -390,8 +419,10 @@ namespace ROCIScriptStudio.Tests
 			List<string> texts = ScriptTexts();
 
 			Drop("LeftArm", "Grip", 0);
+			Click(Script.Nodes[0].Nodes[0]);
 			Call("OpenScript", file);
 			Assert.Equal(texts, ScriptTexts());
+			Assert.False(Get<ComboBox>("listInput").Visible);
 			Assert.Equal(Color.Salmon, Script.Nodes[3].ForeColor);
 			Assert.Equal("ROCIScript Studio - " + Path.GetFileName(file), form.Text);
 			Builder.SaveScriptAs(again);
@@ -412,6 +443,14 @@ namespace ROCIScriptStudio.Tests
 			Assert.Equal(new[] { "GoCode Start", "Label = Start", "Peek = True", "OnFailureJumpToLabel = " }, ScriptTexts().GetRange(18, 4).ToArray());
 			Assert.Equal(new[] { "Start", "True" }, new[] { Value(5, "Label"), Value(5, "Peek") });
 			Assert.Equal(Color.Salmon, Script.Nodes[5].ForeColor);
+
+			// A plug-in may leave a value unset
+			GoCode unset = new GoCode();
+			unset.PinName = "GoCode";
+			unset.Label = null;
+			Call("AddPluginCommand", unset);
+			Assert.Equal(new[] { "GoCode", "Label = " }, new[] { Script.Nodes[6].Text, Script.Nodes[6].Nodes[0].Text });
+			Assert.Equal("", Value(6, "Label"));
 			Assert.Equal(2, Get<System.Collections.ArrayList>("activePlugins").Count);
 			form.Close();
 			Assert.Empty(Get<System.Collections.ArrayList>("activePlugins"));

@@ -17,7 +17,7 @@ namespace SampleProject
 	public class MoveCommand : Command
 	{
 		[CommandParameter]
-		public string Target = string.Empty;
+		public string Target;
 
 		[CommandParameter]
 		public int Speed = 10;
