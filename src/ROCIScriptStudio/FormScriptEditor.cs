@@ -171,7 +171,7 @@ namespace ROCIScriptStudio {
 			this.menuItemSaveAsScript = new System.Windows.Forms.MenuItem();
 			this.menuItemScriptSeparator = new System.Windows.Forms.MenuItem();
 			this.menuItemLoadTask = new System.Windows.Forms.MenuItem();
-			this.menuItem1 = new System.Windows.Forms.MenuItem();
+			this.menuItemExitSeparator = new System.Windows.Forms.MenuItem();
 			this.menuItemExit = new System.Windows.Forms.MenuItem();
 			this.menuItemView = new System.Windows.Forms.MenuItem();
 			this.menuItemPlugins = new System.Windows.Forms.MenuItem();
@@ -200,7 +200,7 @@ namespace ROCIScriptStudio {
             this.menuItemSaveAsScript,
             this.menuItemScriptSeparator,
             this.menuItemLoadTask,
-            this.menuItem1,
+            this.menuItemExitSeparator,
             this.menuItemExit});
 			this.menuItemFile.Text = "&File";
 			// 
@@ -229,10 +229,10 @@ namespace ROCIScriptStudio {
 			this.menuItemLoadTask.Text = "Add &Task Commands";
 			this.menuItemLoadTask.Click += new System.EventHandler(this.menuItemLoadTask_Click);
 			// 
-			// menuItem1
+			// menuItemExitSeparator
 			// 
-			this.menuItem1.Index = 4;
-			this.menuItem1.Text = "-";
+			this.menuItemExitSeparator.Index = 4;
+			this.menuItemExitSeparator.Text = "-";
 			// 
 			// menuItemExit
 			// 
@@ -784,12 +784,12 @@ namespace ROCIScriptStudio {
 			// Get any matching properties ...
 			PropertyInfo[] propertyList = commandType.GetProperties();
 			foreach (PropertyInfo propertyInfo in propertyList) {
-				CommandParameterAttribute[] fiParams = (CommandParameterAttribute[]) propertyInfo.GetCustomAttributes(typeof(CommandParameterAttribute), true);
+				CommandParameterAttribute[] piParams = (CommandParameterAttribute[]) propertyInfo.GetCustomAttributes(typeof(CommandParameterAttribute), true);
 				if (commandType == typeof(ScriptLabel) && propertyInfo.DeclaringType != typeof(ScriptLabel)) {
 					continue;
 				}
 
-				if (fiParams.Length > 0) {
+				if (piParams.Length > 0) {
 					commandParameters.Add(propertyInfo.Name);
 				}
 			}
@@ -1217,7 +1217,7 @@ namespace ROCIScriptStudio {
 
 		private delegate void AddScriptNodeDel(int targetIndex, TreeNode commandNode);
 
-		private System.Windows.Forms.MenuItem menuItem1;
+		private System.Windows.Forms.MenuItem menuItemExitSeparator;
 		private System.Windows.Forms.MenuItem menuItemExit;
 		private void menuItemExit_Click(object sender, System.EventArgs e) {
 			this.Close();

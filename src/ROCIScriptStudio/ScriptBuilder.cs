@@ -45,14 +45,14 @@ namespace ROCIScriptStudio
 			// Modules dictates how they end up in the menu. This also applies to the order
 			// of methods within each Module, so if you want to control what order the commands
 			// appear in, make sure to sort them by the Pin order value in that Module
-			foreach (ModuleDescriptor torc in td.Modules)
+			foreach (ModuleDescriptor module in td.Modules)
 			{
 				// We need to keep some information on how to locate certain module instances
 				// (which is not available to us in the Module object)
-				if (!scriptModules.ContainsKey(torc.Name))
-					scriptModules.Add(torc.Name, new ModuleAssemblyInfo(torc.Project, torc.AssemblyFile));
+				if (!scriptModules.ContainsKey(module.Name))
+					scriptModules.Add(module.Name, new ModuleAssemblyInfo(module.Project, module.AssemblyFile));
 
-				LoadModuleCommands(torc.Project, baseDir + torc.Project + Path.DirectorySeparatorChar  + Path.GetFileNameWithoutExtension(torc.AssemblyFile) + Path.DirectorySeparatorChar + torc.AssemblyFile, torc.Name);
+				LoadModuleCommands(module.Project, baseDir + module.Project + Path.DirectorySeparatorChar  + Path.GetFileNameWithoutExtension(module.AssemblyFile) + Path.DirectorySeparatorChar + module.AssemblyFile, module.Name);
 			}			
 			
 			
@@ -318,19 +318,19 @@ namespace ROCIScriptStudio
 				throw new Exception("Unknown command name: "+commandTypeName);
 			
 			// Take the stored Command type name, and resolve it to an actual type
-			Type fi = availableCommands[commandTypeName];
+			Type commandType = availableCommands[commandTypeName];
 			
 			List<string> parameterNames = new List<string>();
 			
 			// Inspect all the fields of this Command type
-			FieldInfo[] fields = fi.GetFields();
+			FieldInfo[] fields = commandType.GetFields();
 			foreach (FieldInfo f in fields)
 			{
 				CommandParameterAttribute[] attribs = (CommandParameterAttribute[])f.GetCustomAttributes(typeof(CommandParameterAttribute), true);
 
 				// If the field is marked up as a command parameter, then we store the name of the parameter
 				// so the caller can populate this parameter implicitly later
-				if ((fi != typeof(ScriptLabel)) || (f.DeclaringType == typeof(ScriptLabel)))
+				if ((commandType != typeof(ScriptLabel)) || (f.DeclaringType == typeof(ScriptLabel)))
 				{
 					if (attribs.Length > 0)
 						parameterNames.Add(f.Name);
@@ -338,12 +338,12 @@ namespace ROCIScriptStudio
 			}
 			
 			// Inspect all the properties of this Command type
-			PropertyInfo[] properties = fi.GetProperties();
+			PropertyInfo[] properties = commandType.GetProperties();
 			foreach (PropertyInfo p in properties)
 			{
 				CommandParameterAttribute[] attribs = (CommandParameterAttribute[])p.GetCustomAttributes(typeof(CommandParameterAttribute), true);
 
-				if ((fi != typeof(ScriptLabel)) || (p.DeclaringType == typeof(ScriptLabel)))
+				if ((commandType != typeof(ScriptLabel)) || (p.DeclaringType == typeof(ScriptLabel)))
 				{
 					if (attribs.Length > 0)
 						parameterNames.Add(p.Name);
