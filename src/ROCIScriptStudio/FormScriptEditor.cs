@@ -385,11 +385,6 @@ namespace ROCIScriptStudio {
 			// Read the task so that we can find out what projects to load ...
 			TaskDescriptor taskMetadata = new TaskDescriptor(taskFileName);
 
-			// Get the current directory to search for command modules ...
-			string currentSearchPath = AppDomain.CurrentDomain.BaseDirectory;
-			currentSearchPath = currentSearchPath + "Modules" + Path.DirectorySeparatorChar;
-
-			
 			// Extract Command Pins from all projects known by the task ...
 			statusBar1.Text = "Loading " + taskFileName;
 
@@ -453,11 +448,11 @@ namespace ROCIScriptStudio {
 		#region Keep Controls Properly Resized at all Times
 		private void FormScriptEditor_Resize(object sender, System.EventArgs e)
 		{
-			treeViewScript.Left = (int) ((float) 6 * ((float)this.Width / 312f));
-			treeViewScript.Width = (int) (0.5520833f * (float)this.Width);
+			treeViewScript.Left = (int) (6 * (this.Width / 312f));
+			treeViewScript.Width = (int) (0.5520833f * this.Width);
 			labelScriptTree.Left = treeViewScript.Left;
 			treeViewAvailableCommands.Left = treeViewScript.Right + 8;
-			treeViewAvailableCommands.Width = (int) (0.375f * (float)this.Width);
+			treeViewAvailableCommands.Width = (int) (0.375f * this.Width);
 			treeViewAvailableCommands.Height = this.Height - 110;
 			labelAvailableCommands.Left = treeViewAvailableCommands.Left;
 			treeViewScript.Height = treeViewAvailableCommands.Height;
@@ -959,9 +954,7 @@ namespace ROCIScriptStudio {
 			if (tNode == null || tNode.Parent == null) {
 				throw new Exception("Can only change the value of command parameters!");
 			}
-			string sIn = tNode.Text;
-
-			string paramName = sIn.Split('=')[0];
+			string paramName = tNode.Text.Split('=')[0];
 			paramName = paramName.Remove(paramName.Length - 1, 1);
 			int cpIndex = this.treeViewScript.Nodes.IndexOf(tNode.Parent);
 			CommandInfo info = this.scriptBuilder.GetCommandInfo(cpIndex);
@@ -1048,9 +1041,8 @@ namespace ROCIScriptStudio {
 			this.menuItemPlugins.MenuItems.Clear();
 			ArrayList dllList = new ArrayList();
 			foreach (string dir in Directory.GetDirectories("Utilities", "ScriptStudioPlugins")) {
-				string pluginDir = dir;
-				if (Directory.Exists(pluginDir)) {
-						dllList.AddRange(Directory.GetFiles(pluginDir, "*.dll"));
+				if (Directory.Exists(dir)) {
+					dllList.AddRange(Directory.GetFiles(dir, "*.dll"));
 				}
 			}
 			foreach (string dll in dllList) {
@@ -1145,8 +1137,7 @@ namespace ROCIScriptStudio {
 			if (textInput.Visible || listInput.Visible) {
 				TreeNode n = this.treeViewScript.SelectedNode;
 				Graphics g = treeViewScript.CreateGraphics();
-				string ps = n.Text;
-				string st = ps.Split('=')[0] + "= ";
+				string st = n.Text.Split('=')[0] + "= ";
 				float width = g.MeasureString(st, n.NodeFont).Width;
 
 				Rectangle r = n.Bounds;
