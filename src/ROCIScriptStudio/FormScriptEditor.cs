@@ -925,7 +925,7 @@ namespace ROCIScriptStudio {
 		}
 
 		private void textInput_KeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e) {
-			if (e.KeyChar == '\r' || e.KeyChar == (char)27) {
+			if (e.KeyChar == '\r' || e.KeyChar == (char)Keys.Escape) {
 				e.Handled = true;
 			}
 		}
