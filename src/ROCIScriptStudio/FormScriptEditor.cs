@@ -661,7 +661,6 @@ namespace ROCIScriptStudio {
 			this.DisableFloatingInputs();
 			treeViewScript.SelectedNode = treeViewScript.GetNodeAt(e.X, e.Y);
 			if (treeViewScript.SelectedNode == null) {
-				this.DisableFloatingInputs();
 				return;
 			}
 			this.ShowParameterInterface();
